@@ -594,9 +594,9 @@ namespace zenvaRio
                 if (DataDir != null)
                 {
                     // excel generation
-                    if (Path.GetExtension(informations.filename).ToLower() == ".csv" && this.Settings.ExportFormat != zenvaRio.Excel.ExportFormat.None)
+                    if (Path.GetExtension(informations.filename).ToLower() == ".csv" && this.Settings.ExportFormat != Settings.FileExportFormat.csv)
                     {
-                        ExcelExport.CreateExcelFile(this.Settings.ExportFormat, Path.Combine(DataDir, informations.filename), informations.deviceID, true);
+                        zenvaRio.Excel.ExcelExport.CreateExcelFile(this.Settings.ExportFormat, Path.Combine(DataDir, informations.filename), informations.deviceID, true);
                     }
                 }
             }
