@@ -1,0 +1,64 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.ServiceModel;
+using zenvaRio;
+using Xunit;
+
+namespace calvaNor.Tests
+{
+    [Collection("Host")]
+    public class MonoServiceTests
+    {
+        [Fact]
+        public void TheServiceReadsConfigOnStartLogsAndSavesConfigOnStop()
+        {
+            string bin = Path.Combine(Path.GetTempPath(), "calvaNor.Service." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(bin);
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+            {
+                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
+            }
+            int port = HostFixture.FreePort();
+            File.WriteAllText(Path.Combine(bin, "config.xml"), String.Format("<mIServer><Port>{0}</Port><FileFormat>xlsx</FileFormat></mIServer>", port));
+            string lockFile = Path.Combine(bin, "calvaNor.lock");
+
+            Process service = Process.Start(new ProcessStartInfo("mono-service", String.Format("--debug -d:{0} -l:{1} {0}/calvaNor.exe", bin, lockFile)) { UseShellExecute = false });
+            try
+            {
+                ChannelFactory<IService> factory = new ChannelFactory<IService>(new BasicHttpBinding(), String.Format("http://localhost:{0}/miServer", port));
+                HostFixture.WaitFor(() =>
+                {
+                    try
+                    {
+                        return factory.CreateChannel().Connect("SVC1", Guid.NewGuid().ToString());
+                    }
+                    catch (CommunicationException)
+                    {
+                        return false;
+                    }
+                });
+
+                Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
+                Assert.True(service.WaitForExit(20000));
+
+                string config = File.ReadAllText(Path.Combine(bin, "config.xml"));
+                Assert.Contains(String.Format("<Port>{0}</Port>", port), config);
+                Assert.Contains("<FileFormat>xlsx</FileFormat>", config);
+                Assert.Contains("<ReceivedPath>Received</ReceivedPath>", config);
+                string log = File.ReadAllText(Path.Combine(bin, "calvaNor.log"));
+                Assert.Contains(String.Format("zenvaRio Host started on http://localhost:{0}/miServer", port), log);
+                Assert.Contains("Client OK", log);
+                Assert.Contains("zenvaRio Host stopped.", log);
+            }
+            finally
+            {
+                if (!service.HasExited)
+                {
+                    service.Kill();
+                }
+                Directory.Delete(bin, true);
+            }
+        }
+    }
+}

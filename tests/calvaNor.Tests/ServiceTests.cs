@@ -1,0 +1,228 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Text;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
+using zenvaRio;
+using Xunit;
+
+namespace calvaNor.Tests
+{
+    [Collection("Host")]
+    public class ServiceTests
+    {
+        readonly HostFixture host;
+
+        public ServiceTests(HostFixture host)
+        {
+            this.host = host;
+        }
+
+        string Data(string fileName)
+        {
+            return Path.Combine(host.Settings.DataPath, fileName);
+        }
+
+        string Received(string fileName)
+        {
+            return Path.Combine(host.Settings.ReceivedPath, fileName);
+        }
+
+        [Fact]
+        public void ConnectAndConnect2RegisterTheDevice()
+        {
+            string guid = Guid.NewGuid().ToString();
+            Assert.True(host.Client.Connect("CON1", guid));
+            Assert.True(host.Client.Connect("CON1", guid));
+            Assert.True(host.Client.Connect2("CON2", guid + "2", "Inventur"));
+            host.Client.TimeSync(guid + "2");
+        }
+
+        [Fact]
+        public void AnUnknownGuidIsRefused()
+        {
+            Assert.Throws<FaultException>(() => host.Client.TimeSync(Guid.NewGuid().ToString()));
+        }
+
+        [Fact]
+        public void TimeSyncAnswersTheServersUtcTime()
+        {
+            DateTime now = host.Client.TimeSync(host.Connect("TIME1"));
+            Assert.True((now.ToUniversalTime() - DateTime.UtcNow).Duration() < TimeSpan.FromMinutes(1));
+        }
+
+        [Fact]
+        public void GetWorkingDirAndGetFilesListTheServersFiles()
+        {
+            Assert.Equal("zenvaRio.dll", Path.GetFileName(host.Client.GetWorkingDir()));
+            File.WriteAllText(Data("list.txt"), "x");
+            Assert.Contains(Data("list.txt"), host.Client.GetFiles(host.Settings.DataPath));
+            Assert.Null(host.Client.GetFiles(Data("missing")));
+        }
+
+        [Fact]
+        public void GetFileInfoAndGetUserListDescribeTheFile()
+        {
+            string guid = host.Connect("INFO1");
+            File.WriteAllText(Data("info.txt"), "12345");
+            File.WriteAllText(Data("Users.csv"), "Name;Pin\r\nMeier;1\r\n");
+
+            Service.RemoteFileInfo info = host.Client.GetFileInfo(guid, Data("info.txt"), 512);
+            Assert.Equal("INFO1", info.deviceID);
+            Assert.Equal("info.txt", info.filename);
+            Assert.Equal(5, info.filesize);
+            Assert.Equal(512, info.buffersize);
+            Assert.Equal(30001, info.port);
+
+            Service.RemoteFileInfo users = host.Client.GetUserList(guid, 256);
+            Assert.Equal("Users.csv", users.filename);
+            Assert.Equal(new FileInfo(Data("Users.csv")).Length, users.filesize);
+        }
+
+        [Fact]
+        public void UploadReceivesTheFileOverTcp()
+        {
+            string guid = host.Connect("UP1");
+            byte[] content = Encoding.UTF8.GetBytes("Artikel;Menge\r\n4711;3\r\n");
+
+            Assert.Equal(30001, host.Client.Upload(guid, "up1.csv", content.Length, 8));
+            using (TcpClient tcp = HostFixture.ConnectFilePort())
+            {
+                tcp.GetStream().Write(content, 0, content.Length);
+            }
+
+            HostFixture.WaitFor(() => File.Exists(Received("up1.csv")) && File.ReadAllBytes(Received("up1.csv")).Length == content.Length);
+            Assert.Equal(content, File.ReadAllBytes(Received("up1.csv")));
+        }
+
+        [Theory]
+        [InlineData("xlsx")]
+        [InlineData("xls")]
+        public void UploadTurnsAReceivedCsvIntoExcel(string fileFormat)
+        {
+            string guid = host.Connect("UP2");
+            byte[] content = Encoding.UTF8.GetBytes("Artikel;Menge\r\n4711;3\r\n");
+            string csv = Received("up2" + fileFormat + ".csv");
+            host.Settings.FileFormat = fileFormat;
+            try
+            {
+                host.Client.Upload(guid, Path.GetFileName(csv), content.Length, 1024);
+                using (TcpClient tcp = HostFixture.ConnectFilePort())
+                {
+                    tcp.GetStream().Write(content, 0, content.Length);
+                }
+                HostFixture.WaitFor(() => !File.Exists(csv) && File.Exists(Path.ChangeExtension(csv, fileFormat)));
+            }
+            finally
+            {
+                host.Settings.FileFormat = "csv";
+            }
+
+            IWorkbook book = WorkbookFactory.Create(Path.ChangeExtension(csv, fileFormat));
+            ISheet sheet = book.GetSheetAt(0);
+            Assert.Equal("Artikel", sheet.GetRow(0).GetCell(0).StringCellValue);
+            Assert.True(sheet.GetRow(0).GetCell(0).CellStyle.GetFont(book).IsBold);
+            Assert.Equal("4711", sheet.GetRow(1).GetCell(0).StringCellValue);
+            Assert.Equal("3", sheet.GetRow(1).GetCell(1).StringCellValue);
+        }
+
+        [Fact]
+        public void DownloadSendsTheFileOverTcp()
+        {
+            string guid = host.Connect("DL1");
+            byte[] content = Encoding.UTF8.GetBytes("Artikel;Menge\r\n4711;3\r\n0815;7\r\n");
+            File.WriteAllBytes(Data("dl1.csv"), content);
+
+            Service.RemoteFileInfo info = host.Client.Download(guid, "dl1.csv", 8);
+            Assert.Equal(content.Length, info.filesize);
+            using (TcpClient tcp = HostFixture.ConnectFilePort())
+            using (MemoryStream received = new MemoryStream())
+            {
+                tcp.GetStream().CopyTo(received);
+                Assert.Equal(content, received.ToArray());
+            }
+        }
+
+        [Fact]
+        public void GetDataFileInfoReadsTheSchemaAndConvertsTabsToSemicolons()
+        {
+            File.WriteAllText(Data("DFA_stock.csv"), "Artikel;Menge;;\r\n4711;3;;\r\n");
+            LoadDataFileInfo semicolon = host.Client.GetDataFileInfo(host.Connect("DFA"));
+            Assert.Equal(Data("DFA_stock.csv"), semicolon.DataFile);
+            Assert.Equal("Artikel,Menge", semicolon.DataSchema);
+
+            File.WriteAllText(Data("DFB_stock.txt"), "Artikel\tMenge\r\n4711\t3\r\n");
+            LoadDataFileInfo tab = host.Client.GetDataFileInfo(host.Connect("DFB"));
+            Assert.Equal(Data("DFB_stock.tmp"), tab.DataFile);
+            Assert.Equal("Artikel,Menge", tab.DataSchema);
+            Assert.Equal(new[] { "Artikel;Menge", "4711;3" }, File.ReadAllLines(tab.DataFile));
+            Assert.False(File.Exists(Data("DFB_stock.txt")));
+        }
+
+        [Fact]
+        public void GetDataFileInfo2TurnsTheMatchingExcelFileIntoCsv()
+        {
+            DateTime date = new DateTime(2026, 12, 10, 8, 30, 0);
+            File.WriteAllText(Data("DFC_other.csv"), "Other;Schema\r\n");
+            XSSFWorkbook book = new XSSFWorkbook();
+            ISheet sheet = book.CreateSheet("Bestand");
+            sheet.CreateRow(0).CreateCell(0).SetCellValue("Artikel");
+            sheet.GetRow(0).CreateCell(1).SetCellValue("Datum");
+            sheet.CreateRow(1).CreateCell(0).SetCellValue(4711);
+            ICell dateCell = sheet.GetRow(1).CreateCell(1);
+            dateCell.SetCellValue(date);
+            dateCell.CellStyle = book.CreateCellStyle();
+            dateCell.CellStyle.DataFormat = book.CreateDataFormat().GetFormat("dd.mm.yyyy hh:mm");
+            using (FileStream fs = File.Create(Data("DFC_stock.xlsx")))
+            {
+                book.Write(fs, false);
+            }
+
+            LoadDataFileInfo info = host.Client.GetDataFileInfo2(host.Connect("DFC"), "_stock");
+            Assert.Equal(Data("DFC_stock.csv"), info.DataFile);
+            Assert.Equal("Artikel,Datum", info.DataSchema);
+            Assert.Equal(new[] { "Artikel;Datum", "4711;" + date.ToString("G") }, File.ReadAllLines(info.DataFile));
+            Assert.False(File.Exists(Data("DFC_stock.xlsx")));
+        }
+
+        [Fact]
+        public void GetDataFileInfoRefusesAFileWithoutSeparator()
+        {
+            File.WriteAllText(Data("DFE.csv"), "Artikel,Menge\r\n");
+            string guid = host.Connect("DFE");
+            Assert.Throws<FaultException>(() => host.Client.GetDataFileInfo(guid));
+        }
+
+        [Fact]
+        public void DeleteFileRemovesTheFile()
+        {
+            File.WriteAllText(Received("del.csv"), "x");
+            host.Client.DeleteFile(host.Connect("DEL1"), Received("del.csv"));
+            Assert.False(File.Exists(Received("del.csv")));
+        }
+
+        [Fact]
+        public void MergeDataFileAppendsTheLinesWithAndWithoutHeader()
+        {
+            string guid = host.Connect("MERGE1");
+            File.WriteAllText(Received("merged.csv"), "Artikel;Menge\r\n0815;1\r\n");
+            File.WriteAllText(Received("in1.csv"), "Artikel;Menge\r\n4711;3\r\n");
+            host.Client.MergeDataFile(guid, "in1.csv", "merged.csv", true, true);
+            HostFixture.WaitFor(() => !File.Exists(Received("in1.csv")));
+            Assert.Equal(new[] { "Artikel;Menge", "0815;1", "4711;3" }, File.ReadAllLines(Received("merged.csv")));
+
+            File.WriteAllText(Received("in2.csv"), "4712;5\r\n");
+            host.Client.MergeDataFile(guid, "in2.csv", "merged.csv", false, true);
+            HostFixture.WaitFor(() => !File.Exists(Received("in2.csv")));
+            Assert.Equal(new[] { "Artikel;Menge", "0815;1", "4711;3", "4712;5" }, File.ReadAllLines(Received("merged.csv")));
+
+            // a new file keeps the header of the first one merged into it
+            File.WriteAllText(Received("in3.csv"), "Artikel;Menge\r\n4713;9\r\n");
+            host.Client.MergeDataFile(guid, "in3.csv", "new.csv", true, true);
+            HostFixture.WaitFor(() => !File.Exists(Received("in3.csv")));
+            Assert.Equal(new[] { "Artikel;Menge", "4713;9" }, File.ReadAllLines(Received("new.csv")));
+        }
+    }
+}
