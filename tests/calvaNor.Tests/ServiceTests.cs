@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.ServiceModel;
@@ -223,6 +224,29 @@ namespace calvaNor.Tests
             host.Client.MergeDataFile(guid, "in3.csv", "new.csv", true, true);
             HostFixture.WaitFor(() => !File.Exists(Received("in3.csv")));
             Assert.Equal(new[] { "Artikel;Menge", "4713;9" }, File.ReadAllLines(Received("new.csv")));
+        }
+
+        [Fact]
+        public void CheckUpdateAnswersTheVersionOfTheExecutableInTheCab()
+        {
+            string guid = host.Connect("UPD1");
+            Assert.Equal("0.0.0.0", host.Client.CheckUpdate(guid, "Inventur.exe").Version);
+
+            string executable = typeof(mobileInventServer).Assembly.Location;
+            string source = host.Folder("CabSource");
+            File.Copy(executable, Path.Combine(source, "INVENT~1.001"));
+            File.WriteAllText(Path.Combine(source, "_setup.xml"),
+                "<wap-provisioningdoc><characteristic type=\"FileOperation\">" +
+                "<characteristic type=\"%CE1%\\Inventur\" translation=\"install\"><characteristic type=\"MakeDir\" />" +
+                "<characteristic type=\"Inventur.exe\" translation=\"install\"><characteristic type=\"Extract\">" +
+                "<parm name=\"Source\" value=\"INVENT~1.001\" /></characteristic></characteristic>" +
+                "</characteristic></characteristic></wap-provisioningdoc>");
+            string cab = Path.Combine(host.Settings.UpdatePath, "Inventur.cab");
+            Process.Start(new ProcessStartInfo("gcab", String.Format("-c -n \"{0}\" \"{1}/_setup.xml\" \"{1}/INVENT~1.001\"", cab, source)) { UseShellExecute = false }).WaitForExit();
+
+            UpdateVersionInfo update = host.Client.CheckUpdate(guid, "Inventur.exe");
+            Assert.Equal(FileVersionInfo.GetVersionInfo(executable).FileVersion, update.Version);
+            Assert.Equal(cab, update.UpdateFile);
         }
     }
 }

@@ -964,13 +964,13 @@ namespace zenvaRio
                 }
 
                 // now open the _setup.xml
-                if (!File.Exists(TempDir + @"\_setup.xml"))
+                if (!File.Exists(Path.Combine(TempDir, "_setup.xml")))
                 {
                     throw new FileNotFoundException("_setup.xml not found!");
                 }
                 System.Xml.XmlDocument xml = new System.Xml.XmlDocument();
                 xml.XmlResolver = null;
-                xml.Load(TempDir + @"\_setup.xml");
+                xml.Load(Path.Combine(TempDir, "_setup.xml"));
 
                 System.Xml.XmlElement root = xml.DocumentElement;
 
@@ -1011,9 +1011,9 @@ namespace zenvaRio
                 }
                 if (ExeFile != "")
                 {
-                    File.Move(String.Format(@"{0}\{1}", TempDir, ExeFile), String.Format(@"{0}\{1}", TempDir, executableName));
+                    File.Move(Path.Combine(TempDir, ExeFile), Path.Combine(TempDir, executableName));
 
-                    System.Diagnostics.FileVersionInfo FVI = System.Diagnostics.FileVersionInfo.GetVersionInfo(String.Format(@"{0}\{1}", TempDir, executableName));
+                    System.Diagnostics.FileVersionInfo FVI = System.Diagnostics.FileVersionInfo.GetVersionInfo(Path.Combine(TempDir, executableName));
                     result.UpdateFile = CabFile;
                     if (!String.IsNullOrEmpty(FVI.FileVersion))
                     {
