@@ -1,4 +1,5 @@
 using System;
+using System.Data.Odbc;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
@@ -224,6 +225,39 @@ namespace calvaNor.Tests
             host.Client.MergeDataFile(guid, "in3.csv", "new.csv", true, true);
             HostFixture.WaitFor(() => !File.Exists(Received("in3.csv")));
             Assert.Equal(new[] { "Artikel;Menge", "4713;9" }, File.ReadAllLines(Received("new.csv")));
+        }
+
+        [Fact]
+        public void InsertODBCDataWritesTheLinesOfTheReceivedFileToTheDatabase()
+        {
+            string odbcIni = Path.Combine(host.Root, "odbc.ini");
+            File.WriteAllText(odbcIni, String.Format("[calvaNorTest]\nDriver=SQLite3\nDatabase={0}\n", Path.Combine(host.Root, "stock.db")));
+            Environment.SetEnvironmentVariable("ODBCINI", odbcIni);
+            host.Settings.ODBC_DSN_Name = "calvaNorTest";
+            using (OdbcConnection db = new OdbcConnection("DSN=calvaNorTest;"))
+            {
+                db.Open();
+                new OdbcCommand("CREATE TABLE stock (article TEXT, quantity INTEGER)", db).ExecuteNonQuery();
+                string guid = host.Connect("ODBC1");
+                const string insert = "INSERT INTO stock VALUES ('{0}', {1})";
+
+                Assert.Throws<FaultException>(() => host.Client.InsertODBCData(guid, insert, "missing.csv"));
+                Assert.Equal(0L, Convert.ToInt64(new OdbcCommand("SELECT COUNT(*) FROM stock", db).ExecuteScalar()));
+
+                File.WriteAllText(Received("odbc.csv"), "4711;3\r\nO'Brien;5\r\n");
+                host.Client.InsertODBCData(guid, insert, "odbc.csv");
+                Assert.False(File.Exists(Received("odbc.csv")));
+                using (OdbcDataReader rows = new OdbcCommand("SELECT article, quantity FROM stock ORDER BY quantity", db).ExecuteReader())
+                {
+                    Assert.True(rows.Read());
+                    Assert.Equal("4711", rows.GetString(0));
+                    Assert.Equal(3, rows.GetInt32(1));
+                    Assert.True(rows.Read());
+                    Assert.Equal("O'Brien", rows.GetString(0));
+                    Assert.Equal(5, rows.GetInt32(1));
+                    Assert.False(rows.Read());
+                }
+            }
         }
 
         [Fact]
