@@ -105,7 +105,8 @@ namespace calvaNor.Tests
         public void UploadTurnsAReceivedCsvIntoExcel(string fileFormat)
         {
             string guid = host.Connect("UP2");
-            byte[] content = Encoding.UTF8.GetBytes("Artikel;Menge\r\n4711;3\r\n");
+            string longer = "4711-Sechskantschraube";
+            byte[] content = Encoding.UTF8.GetBytes("Artikelnummer;Menge\r\n4711;3\r\n" + longer + ";5\r\n");
             string csv = Received("up2" + fileFormat + ".csv");
             host.Settings.FileFormat = fileFormat;
             try
@@ -124,10 +125,11 @@ namespace calvaNor.Tests
 
             IWorkbook book = WorkbookFactory.Create(Path.ChangeExtension(csv, fileFormat));
             ISheet sheet = book.GetSheetAt(0);
-            Assert.Equal("Artikel", sheet.GetRow(0).GetCell(0).StringCellValue);
+            Assert.Equal("Artikelnummer", sheet.GetRow(0).GetCell(0).StringCellValue);
             Assert.True(sheet.GetRow(0).GetCell(0).CellStyle.GetFont(book).IsBold);
             Assert.Equal("4711", sheet.GetRow(1).GetCell(0).StringCellValue);
             Assert.Equal("3", sheet.GetRow(1).GetCell(1).StringCellValue);
+            Assert.True(sheet.GetColumnWidth(0) >= longer.Length * 256);
         }
 
         [Fact]

@@ -111,7 +111,7 @@ namespace zenvaRio.Excel
                 double colLength = ws.Columns[j].GetWidth(WorksheetColumnWidthUnit.Character256th);
 
                 // compare widths
-                if (double.IsNaN(colLength) || colLength < valueLength)
+                if (double.IsNaN(colLength) || colLength < valueLength * 256)
                 {
                     // get column header columns
                     object headerValue = ws.Rows[0].GetCellValue(j);
