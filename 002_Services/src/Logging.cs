@@ -151,7 +151,6 @@ namespace zenvaRio
 
         private static void SetLevel(log4net.Core.Level level)
         {
-            log.Logger.Repository.LevelMap.Clear();
             log.Logger.Repository.LevelMap.Add(level);
             log.Logger.Repository.Threshold = level;
         }

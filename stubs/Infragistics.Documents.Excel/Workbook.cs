@@ -131,12 +131,12 @@ namespace Infragistics.Documents.Excel
             get { return new WorksheetRow(sheet.GetRow(index) ?? sheet.CreateRow(index)); }
         }
 
-        // rows 0..last in order, the ones never written included
+        // the allocated rows in order, as Infragistics enumerates them: a row never written is left out
         public IEnumerator<WorksheetRow> GetEnumerator()
         {
-            for (int i = 0; sheet.PhysicalNumberOfRows > 0 && i <= sheet.LastRowNum; i++)
+            foreach (IRow row in sheet)
             {
-                yield return this[i];
+                yield return new WorksheetRow(row);
             }
         }
 
@@ -157,6 +157,11 @@ namespace Infragistics.Documents.Excel
         }
 
         public WorksheetCellCollection Cells { get; private set; }
+
+        public int Index
+        {
+            get { return row.RowNum; }
+        }
 
         public object GetCellValue(int columnIndex)
         {
@@ -240,12 +245,20 @@ namespace Infragistics.Documents.Excel
 
     public class WorksheetCellFormat
     {
+        private readonly ICell cell;
+
         internal WorksheetCellFormat(ICell cell)
         {
+            this.cell = cell;
             Font = new WorkbookFont(cell);
         }
 
         public WorkbookFont Font { get; private set; }
+
+        public string FormatString
+        {
+            get { return cell.CellStyle.GetDataFormatString(); }
+        }
     }
 
     public class WorkbookFont

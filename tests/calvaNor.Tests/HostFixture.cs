@@ -72,15 +72,15 @@ namespace calvaNor.Tests
         }
 
         /// <summary>
-        /// The device's side of the file transfer port, once the server listens on it.
+        /// The device's side of the file transfer port that the server named, once the server listens on it.
         /// </summary>
-        public static TcpClient ConnectFilePort()
+        public static TcpClient ConnectFilePort(int port)
         {
             for (int i = 0; ; i++)
             {
                 try
                 {
-                    return new TcpClient("127.0.0.1", 30001);
+                    return new TcpClient("127.0.0.1", port);
                 }
                 catch (SocketException) when (i < 100)
                 {

@@ -2,6 +2,7 @@ using System;
 using System.Data.Odbc;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Text;
@@ -90,13 +91,31 @@ namespace calvaNor.Tests
             byte[] content = Encoding.UTF8.GetBytes("Artikel;Menge\r\n4711;3\r\n");
 
             Assert.Equal(30001, host.Client.Upload(guid, "up1.csv", content.Length, 8));
-            using (TcpClient tcp = HostFixture.ConnectFilePort())
+            using (TcpClient tcp = HostFixture.ConnectFilePort(30001))
             {
                 tcp.GetStream().Write(content, 0, content.Length);
             }
 
             HostFixture.WaitFor(() => File.Exists(Received("up1.csv")) && File.ReadAllBytes(Received("up1.csv")).Length == content.Length);
             Assert.Equal(content, File.ReadAllBytes(Received("up1.csv")));
+
+            // two devices upload at the same time: each is told a port of its own
+            byte[] second = Encoding.UTF8.GetBytes("Artikel;Menge\r\n0815;7\r\n");
+            int port = host.Client.Upload(guid, "up1a.csv", content.Length, 8);
+            int secondPort = host.Client.Upload(host.Connect("UP1B"), "up1b.csv", second.Length, 8);
+            Assert.NotEqual(port, secondPort);
+            using (TcpClient tcp = HostFixture.ConnectFilePort(secondPort))
+            {
+                tcp.GetStream().Write(second, 0, second.Length);
+            }
+            using (TcpClient tcp = HostFixture.ConnectFilePort(port))
+            {
+                tcp.GetStream().Write(content, 0, content.Length);
+            }
+            HostFixture.WaitFor(() => File.Exists(Received("up1a.csv")) && File.ReadAllBytes(Received("up1a.csv")).Length == content.Length);
+            HostFixture.WaitFor(() => File.Exists(Received("up1b.csv")) && File.ReadAllBytes(Received("up1b.csv")).Length == second.Length);
+            Assert.Equal(content, File.ReadAllBytes(Received("up1a.csv")));
+            Assert.Equal(second, File.ReadAllBytes(Received("up1b.csv")));
         }
 
         [Theory]
@@ -111,8 +130,8 @@ namespace calvaNor.Tests
             host.Settings.FileFormat = fileFormat;
             try
             {
-                host.Client.Upload(guid, Path.GetFileName(csv), content.Length, 1024);
-                using (TcpClient tcp = HostFixture.ConnectFilePort())
+                int port = host.Client.Upload(guid, Path.GetFileName(csv), content.Length, 1024);
+                using (TcpClient tcp = HostFixture.ConnectFilePort(port))
                 {
                     tcp.GetStream().Write(content, 0, content.Length);
                 }
@@ -141,12 +160,35 @@ namespace calvaNor.Tests
 
             Service.RemoteFileInfo info = host.Client.Download(guid, "dl1.csv", 8);
             Assert.Equal(content.Length, info.filesize);
-            using (TcpClient tcp = HostFixture.ConnectFilePort())
+            using (TcpClient tcp = HostFixture.ConnectFilePort(info.port))
             using (MemoryStream received = new MemoryStream())
             {
                 tcp.GetStream().CopyTo(received);
                 Assert.Equal(content, received.ToArray());
             }
+
+            // the file is gone before the device connects: the server stops listening on the port all the same
+            File.WriteAllBytes(Data("dl2.csv"), content);
+            info = host.Client.Download(guid, "dl2.csv", 8);
+            File.Delete(Data("dl2.csv"));
+            using (TcpClient tcp = HostFixture.ConnectFilePort(info.port))
+            {
+                Assert.Equal(0, tcp.GetStream().Read(new byte[8], 0, 8));
+            }
+            HostFixture.WaitFor(() =>
+            {
+                try
+                {
+                    TcpListener listener = new TcpListener(IPAddress.Any, info.port);
+                    listener.Start();
+                    listener.Stop();
+                    return true;
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            });
         }
 
         [Fact]
@@ -170,15 +212,25 @@ namespace calvaNor.Tests
         {
             DateTime date = new DateTime(2026, 12, 10, 8, 30, 0);
             File.WriteAllText(Data("DFC_other.csv"), "Other;Schema\r\n");
+            // the table starts in B2, column E stays empty
             XSSFWorkbook book = new XSSFWorkbook();
             ISheet sheet = book.CreateSheet("Bestand");
-            sheet.CreateRow(0).CreateCell(0).SetCellValue("Artikel");
-            sheet.GetRow(0).CreateCell(1).SetCellValue("Datum");
-            sheet.CreateRow(1).CreateCell(0).SetCellValue(4711);
-            ICell dateCell = sheet.GetRow(1).CreateCell(1);
+            IRow header = sheet.CreateRow(1);
+            header.CreateCell(1).SetCellValue("Artikel");
+            header.CreateCell(2).SetCellValue("Bezeichnung");
+            header.CreateCell(3).SetCellValue("Datum");
+            header.CreateCell(5).SetCellValue("Preis");
+            IRow row = sheet.CreateRow(2);
+            row.CreateCell(1).SetCellValue(4711);
+            row.CreateCell(2).SetCellValue("Schraube; M8");
+            ICell dateCell = row.CreateCell(3);
             dateCell.SetCellValue(date);
             dateCell.CellStyle = book.CreateCellStyle();
             dateCell.CellStyle.DataFormat = book.CreateDataFormat().GetFormat("dd.mm.yyyy hh:mm");
+            ICell priceCell = row.CreateCell(5);
+            priceCell.SetCellValue(1234.5);
+            priceCell.CellStyle = book.CreateCellStyle();
+            priceCell.CellStyle.DataFormat = book.CreateDataFormat().GetFormat("#,##0.00 \"€\"");
             using (FileStream fs = File.Create(Data("DFC_stock.xlsx")))
             {
                 book.Write(fs, false);
@@ -186,8 +238,8 @@ namespace calvaNor.Tests
 
             LoadDataFileInfo info = host.Client.GetDataFileInfo2(host.Connect("DFC"), "_stock");
             Assert.Equal(Data("DFC_stock.csv"), info.DataFile);
-            Assert.Equal("Artikel,Datum", info.DataSchema);
-            Assert.Equal(new[] { "Artikel;Datum", "4711;" + date.ToString("G") }, File.ReadAllLines(info.DataFile));
+            Assert.Equal("Artikel,Bezeichnung,Datum,Preis", info.DataSchema);
+            Assert.Equal(new[] { "Artikel;Bezeichnung;Datum;Preis", "4711;\"Schraube; M8\";" + date.ToString("G") + ";" + 1234.5 }, File.ReadAllLines(info.DataFile));
             Assert.False(File.Exists(Data("DFC_stock.xlsx")));
         }
 
@@ -246,9 +298,10 @@ namespace calvaNor.Tests
                 Assert.Throws<FaultException>(() => host.Client.InsertODBCData(guid, insert, "missing.csv"));
                 Assert.Equal(0L, Convert.ToInt64(new OdbcCommand("SELECT COUNT(*) FROM stock", db).ExecuteScalar()));
 
-                File.WriteAllText(Received("odbc.csv"), "4711;3\r\nO'Brien;5\r\n");
+                File.WriteAllText(Received("odbc.csv"), "4711;3\r\nO'Brien;5\r\nMehl;1,5\r\n");
                 host.Client.InsertODBCData(guid, insert, "odbc.csv");
                 Assert.False(File.Exists(Received("odbc.csv")));
+                Assert.Equal(1L, Convert.ToInt64(new OdbcCommand("SELECT COUNT(*) FROM stock WHERE article = 'Mehl' AND quantity = '1,5'", db).ExecuteScalar()));
                 using (OdbcDataReader rows = new OdbcCommand("SELECT article, quantity FROM stock ORDER BY quantity", db).ExecuteReader())
                 {
                     Assert.True(rows.Read());
@@ -257,6 +310,7 @@ namespace calvaNor.Tests
                     Assert.True(rows.Read());
                     Assert.Equal("O'Brien", rows.GetString(0));
                     Assert.Equal(5, rows.GetInt32(1));
+                    Assert.True(rows.Read());
                     Assert.False(rows.Read());
                 }
             }

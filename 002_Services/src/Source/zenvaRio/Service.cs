@@ -30,6 +30,7 @@ namespace zenvaRio
 
         private List<string> licensedDevices;
         private TcpListener tcpListener;
+        private readonly List<int> transferPorts = new List<int>();
 
         private struct AuthorizedDevice
         {
@@ -178,6 +179,8 @@ namespace zenvaRio
         {
             if (!Directory.Exists(path))
                 return null;
+            if (!IsInDirectory(path, Path.Combine(WorkingDirectory, Settings.DataPath)) && !IsInDirectory(path, Path.Combine(WorkingDirectory, Settings.ReceivedPath)))
+                throw new UnauthorizedAccessException("Path not allowed!");
             return Directory.GetFiles(path, "*.*");
         }
 
@@ -422,6 +425,8 @@ namespace zenvaRio
                 throw new UnauthorizedAccessException("Client not authorized!");
 
             Logging.LogDebug(String.Format("DeleteFile: Client {0}, File {1}", ((AuthorizedDevice)authorizedDevices[guid]).DeviceID, fileToDelete));
+            if (!IsInDirectory(fileToDelete, Path.Combine(WorkingDirectory, Settings.DataPath)) && !IsInDirectory(fileToDelete, Path.Combine(WorkingDirectory, Settings.ReceivedPath)))
+                throw new UnauthorizedAccessException("Path not allowed!");
 
             using (Impersonator Imp = new Impersonator(Settings.UserName, Settings.UserDomain, Settings.UserPassword))
             {
@@ -460,6 +465,8 @@ namespace zenvaRio
                     fileName = Path.Combine(Settings.DataPath, fileName);
                 }
             }
+            if (!IsInDirectory(fileName, Path.Combine(WorkingDirectory, Settings.DataPath)))
+                throw new UnauthorizedAccessException("Path not allowed!");
             Logging.LogDebug(String.Format("DownloadFile: Client {0}, {1}", ((AuthorizedDevice)authorizedDevices[guid]).DeviceID, fileName));
             using (Impersonator Imp = new Impersonator(Settings.UserName, Settings.UserDomain, Settings.UserPassword))
             {
@@ -470,12 +477,13 @@ namespace zenvaRio
                 }
 
                 RemoteFileInfo result = new RemoteFileInfo(
-                    (((AuthorizedDevice)authorizedDevices[guid]).DeviceID), fileInfo.Name, fileInfo.Length, bufferSize, 30001, fileInfo.FullName);
+                    (((AuthorizedDevice)authorizedDevices[guid]).DeviceID), fileInfo.Name, fileInfo.Length, bufferSize, ReserveTransferPort(), fileInfo.FullName);
 
                 // Create a thread for the TCP/IP transmission
                 Thread thread = new Thread(new ParameterizedThreadStart(DownloadFileListener), 1);
+                thread.IsBackground = true;
                 thread.Start(result);
-                Logging.LogDebug(String.Format("Thread {0} created, Port {1}", thread.ManagedThreadId, 30001));
+                Logging.LogDebug(String.Format("Thread {0} created, Port {1}", thread.ManagedThreadId, result.port));
 
                 return result;
             }
@@ -510,16 +518,20 @@ namespace zenvaRio
                 throw new UnauthorizedAccessException("Client not authorized!");
 
             Logging.LogDebug(String.Format("UploadFile: Client {0}, {1} {2}", ((AuthorizedDevice)authorizedDevices[guid]).DeviceID, fileName, size));
+            string receivedDir = Path.Combine(WorkingDirectory, Settings.ReceivedPath);
+            if (!IsInDirectory(Path.Combine(receivedDir, fileName), receivedDir))
+                throw new UnauthorizedAccessException("Path not allowed!");
             using (Impersonator Imp = new Impersonator(Settings.UserName, Settings.UserDomain, Settings.UserPassword))
             {
 
                 // Create a thread for the TCP/IP transmission
+                int port = ReserveTransferPort();
                 Thread thread = new Thread(new ParameterizedThreadStart(UploadFileListener), 1);
                 thread.Start(new RemoteFileInfo(
-                    (((AuthorizedDevice)authorizedDevices[guid]).DeviceID), fileName, size, bufferSize, 30001, ""));
-                Logging.LogDebug(String.Format("Thread {0} created, Port {1}", thread.ManagedThreadId, 30001));
+                    (((AuthorizedDevice)authorizedDevices[guid]).DeviceID), fileName, size, bufferSize, port, ""));
+                Logging.LogDebug(String.Format("Thread {0} created, Port {1}", thread.ManagedThreadId, port));
 
-                return 30001;
+                return port;
             }
         }
 #endregion
@@ -590,6 +602,7 @@ namespace zenvaRio
                 {
                     tcpListener.Stop();
                     Logging.LogDebug(String.Format("TCP Listener stopped!"));
+                    ReleaseTransferPort(informations.port);
                 }
                 if (DataDir != null)
                 {
@@ -616,16 +629,18 @@ namespace zenvaRio
             catch (Exception e)
             {
                 Logging.LogError("UploadFile Exception: " + e.Message);
+                ReleaseTransferPort(((RemoteFileInfo)obj).port);
             }
         }
 
         private void DownloadFileListener(object obj)
         {
+            TcpListener tcpListener = null;
             try
             {
                 RemoteFileInfo fileInfo = (RemoteFileInfo)obj;
                 Logging.LogDebug(String.Format("Starting TCP Listener on Port {0}", fileInfo.port));
-                TcpListener tcpListener = new TcpListener(IPAddress.Any, fileInfo.port);
+                tcpListener = new TcpListener(IPAddress.Any, fileInfo.port);
                 tcpListener.Start();
 
                 Logging.LogDebug(String.Format("Waiting for client..."));
@@ -652,13 +667,19 @@ namespace zenvaRio
                     client.Close();
                 }
                 Logging.LogDebug(String.Format("Client {0} disconnected!", fileInfo.deviceID));
-                tcpListener.Stop();
-                Logging.LogDebug(String.Format("TCP Listener stopped!"));
-
             }
             catch (Exception e)
             {
                 Logging.LogError("UploadFile Exception: " + e.Message);
+            }
+            finally
+            {
+                if (tcpListener != null)
+                {
+                    tcpListener.Stop();
+                    Logging.LogDebug(String.Format("TCP Listener stopped!"));
+                }
+                ReleaseTransferPort(((RemoteFileInfo)obj).port);
             }
         }
 
@@ -675,6 +696,8 @@ namespace zenvaRio
                 string FileName = Path.Combine(Settings.ReceivedPath, dataFileName);
                 if (!Path.IsPathRooted(FileName))
                     FileName = Path.Combine(WorkingDirectory, FileName);
+                if (!IsInDirectory(FileName, Path.Combine(WorkingDirectory, Settings.ReceivedPath)))
+                    throw new UnauthorizedAccessException("Path not allowed!");
 
                 Logging.LogDebug("InsertODBCData: File " + FileName);
 
@@ -691,16 +714,19 @@ namespace zenvaRio
                     using (StreamReader sr = new StreamReader(FileName, Encoding.Default))
                     {
                         System.Data.Odbc.OdbcCommand Cmd = Con.CreateCommand();
+                        // each {n} of the command, quoted or not, becomes a parameter holding the line's value n
+                        System.Text.RegularExpressions.Regex Placeholder = new System.Text.RegularExpressions.Regex(@"(')?\{(\d+)\}(?(1)')");
+                        Cmd.CommandText = Placeholder.Replace(sqlCommand, "?");
                         int LineCount = 0;
                         while (!sr.EndOfStream)
                         {
                             string[] LineValues = sr.ReadLine().Split(";".ToCharArray());
-                            for (int i = 0; i < LineValues.Length; i++)
+                            Cmd.Parameters.Clear();
+                            foreach (System.Text.RegularExpressions.Match PlaceholderMatch in Placeholder.Matches(sqlCommand))
                             {
-                                LineValues[i] = LineValues[i].Replace("'", "''");
+                                Cmd.Parameters.AddWithValue("?", LineValues[int.Parse(PlaceholderMatch.Groups[2].Value)]);
                             }
-                            Cmd.CommandText = String.Format(sqlCommand, LineValues);
-                            Logging.LogDebug("InsertODBCData: Command " + Cmd.CommandText);
+                            Logging.LogDebug(String.Format("InsertODBCData: Command {0} ({1})", Cmd.CommandText, String.Join(";", LineValues)));
                             Cmd.ExecuteNonQuery();
                             LineCount++;
                         }
@@ -779,6 +805,9 @@ namespace zenvaRio
                     Logging.LogError("MergeDataFile: Received-Dir path not found!");
                     throw new DirectoryNotFoundException("Received-Dir path not found!");
                 }
+
+                if (!IsInDirectory(Path.Combine(DataFilePath, dataFile), DataFilePath) || !IsInDirectory(Path.Combine(DataFilePath, dataFileAppend), DataFilePath))
+                    throw new UnauthorizedAccessException("Path not allowed!");
 
                 if (!File.Exists(Path.Combine(DataFilePath, dataFile)))
                 {
@@ -911,6 +940,41 @@ namespace zenvaRio
         private bool CheckDevice(string guid)
         {
             return authorizedDevices.ContainsKey(guid);
+        }
+
+        /// <summary>
+        /// Returns true, if the path is the directory itself or lies inside of it.
+        /// </summary>
+        private static bool IsInDirectory(string path, string directory)
+        {
+            string fullDirectory = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar);
+            string fullPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
+            return fullPath.Equals(fullDirectory, StringComparison.OrdinalIgnoreCase) || fullPath.StartsWith(fullDirectory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Returns the first file transfer port from 30001 on, that no running transfer uses.
+        /// </summary>
+        private int ReserveTransferPort()
+        {
+            lock (transferPorts)
+            {
+                int port = 30001;
+                while (transferPorts.Contains(port))
+                {
+                    port++;
+                }
+                transferPorts.Add(port);
+                return port;
+            }
+        }
+
+        private void ReleaseTransferPort(int port)
+        {
+            lock (transferPorts)
+            {
+                transferPorts.Remove(port);
+            }
         }
 
         public UpdateVersionInfo CheckUpdate(string guid, string executableName)

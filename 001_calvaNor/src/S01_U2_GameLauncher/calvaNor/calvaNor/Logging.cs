@@ -168,7 +168,6 @@ namespace calvaNor
 
         private static void SetLevel(Level level)
         {
-            log.Logger.Repository.LevelMap.Clear();
             log.Logger.Repository.LevelMap.Add(level);
             log.Logger.Repository.Threshold = level;
         }

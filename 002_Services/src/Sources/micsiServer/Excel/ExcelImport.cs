@@ -29,12 +29,12 @@ namespace zenvaRio.Excel
             using (StreamWriter csvFile = new StreamWriter(pathCsvFile, false, System.Text.Encoding.Default))
             {
                 // write header row, assuming the first used row as column names
-                csvFile.WriteLine(string.Join(";", GetWorksheetCellValues(workSheet, worksheetRange.FirstRowIdx, worksheetRange.ColumnCount)));
+                csvFile.WriteLine(string.Join(";", GetWorksheetCellValues(workSheet, worksheetRange.FirstRowIdx, worksheetRange.ColumnIdx)));
 
                 int addedRowCount = 1;
                 for (int rowIdx = worksheetRange.FirstRowIdx + 1; rowIdx < worksheetRange.RowCount; rowIdx++)
                 {
-                    string[] values = GetWorksheetCellValues(workSheet, rowIdx, worksheetRange.ColumnCount);
+                    string[] values = GetWorksheetCellValues(workSheet, rowIdx, worksheetRange.ColumnIdx);
                     if (values != null && !string.IsNullOrEmpty(string.Join("", values).Trim()))
                     {
                         csvFile.WriteLine(string.Join(";", values));
@@ -61,37 +61,49 @@ namespace zenvaRio.Excel
             return pathCsvFile;
         }
 
-        internal static string[] GetWorksheetCellValues(Infragistics.Documents.Excel.Worksheet workSheet, int rowIdx, int columnCount)
+        internal static string[] GetWorksheetCellValues(Infragistics.Documents.Excel.Worksheet workSheet, int rowIdx, List<int> columnIdx)
         {
-            string[] values = new string[columnCount];
+            string[] values = new string[columnIdx.Count];
             var excelRow = workSheet.Rows[rowIdx];
-            for (int i = 0; i < columnCount; i++)
+            for (int i = 0; i < columnIdx.Count; i++)
             {
-                if (excelRow.Cells[i].Value != null)
+                if (excelRow.Cells[columnIdx[i]].Value != null)
                 {
-                    if (excelRow.Cells[i].HasCellFormat)
+                    if (excelRow.Cells[columnIdx[i]].HasCellFormat)
                     {
-                        // formatted numeric cells are read as date values
-                        if (excelRow.Cells[i].Value is double)
+                        // numeric cells formatted as date or time are read as date values
+                        if (excelRow.Cells[columnIdx[i]].Value is double && IsDateFormat(excelRow.Cells[columnIdx[i]].CellFormat.FormatString))
                         {
-                            values[i] = GetDateTimeString(workSheet.Workbook, (double)excelRow.Cells[i].Value);
+                            values[i] = GetDateTimeString(workSheet.Workbook, (double)excelRow.Cells[columnIdx[i]].Value);
                         }
                         else
                         {
-                            values[i] = excelRow.Cells[i].Value.ToString();
+                            values[i] = excelRow.Cells[columnIdx[i]].Value.ToString();
                         }
                     }
                     else
                     {
-                        values[i] = excelRow.Cells[i].Value.ToString();
+                        values[i] = excelRow.Cells[columnIdx[i]].Value.ToString();
                     }
                 }
                 else
                 {
                     values[i] = "";
                 }
+
+                // values holding the separator, a quote or a line break are quoted
+                if (values[i].IndexOfAny(new char[] { ';', '"', '\r', '\n' }) >= 0)
+                {
+                    values[i] = "\"" + values[i].Replace("\"", "\"\"") + "\"";
+                }
             }
             return values;
+        }
+
+        // a number format shows a date or time, if it holds d, m, y, h or s outside of quoted text, [...] and escaped characters
+        internal static bool IsDateFormat(string formatString)
+        {
+            return System.Text.RegularExpressions.Regex.IsMatch(System.Text.RegularExpressions.Regex.Replace(formatString ?? "", "\"[^\"]*\"|\\[[^\\]]*\\]|\\\\.", ""), "[dmyhsDMYHS]");
         }
 
         internal static string GetDateTimeString(Infragistics.Documents.Excel.Workbook workBook, double excelDateTime)
@@ -120,7 +132,7 @@ namespace zenvaRio.Excel
             int firstRowIdx = -1;
             int currentRowIdx = 0;
 
-            Dictionary<int, object> usedColumnIdx = new Dictionary<int, object>();
+            SortedDictionary<int, object> usedColumnIdx = new SortedDictionary<int, object>();
 
             // log execution time of operation
             System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
@@ -145,9 +157,9 @@ namespace zenvaRio.Excel
 
                 // set FirstRowIdx
                 if (hasData && firstRowIdx == -1)
-                    firstRowIdx = currentRowIdx;
+                    firstRowIdx = row.Index;
 
-                currentRowIdx++;
+                currentRowIdx = row.Index + 1;
             }
 
             sw.Stop();
@@ -160,6 +172,7 @@ namespace zenvaRio.Excel
             return new UsedWorksheetRange()
             {
                 ColumnCount = usedColumnIdx.Count,
+                ColumnIdx = new List<int>(usedColumnIdx.Keys),
                 FirstRowIdx = firstRowIdx,
                 RowCount = currentRowIdx,
                 RowWithDataCount = rowWithDataCount
@@ -169,6 +182,7 @@ namespace zenvaRio.Excel
         internal struct UsedWorksheetRange
         {
             public int ColumnCount { get; set; }
+            public List<int> ColumnIdx { get; set; }
             public int RowWithDataCount { get; set; }
             public int RowCount { get; set; }
             public int FirstRowIdx { get; set; }
