@@ -140,7 +140,22 @@ namespace calvaNor
                 host.Abort();
 
                 Logging.LogDebug("Trying to start zenvaRio again...");
-                host.Open();
+                // an aborted host can't be opened again: open a new one
+                this.host = new ServiceHost(this.webService, baseAddress);
+                host.Opening += new EventHandler(host_Opening);
+                host.Opened += new EventHandler(host_Opened);
+                host.Closing += new EventHandler(host_Closing);
+                host.Closed += new EventHandler(host_Closed);
+                host.Faulted += new EventHandler(host_Faulted);
+                host.UnknownMessageReceived += new EventHandler<UnknownMessageReceivedEventArgs>(host_UnknownMessageReceived);
+                try
+                {
+                    host.Open();
+                }
+                catch (Exception ex)
+                {
+                    Logging.LogError("Starting zenvaRio Host failed! Message: " + ex);
+                }
             }
             catch (Exception ex)
             {
