@@ -45,7 +45,7 @@ namespace calvaNor.Tests
                         return false;
                     }
                 });
-                // a download that the device never fetches keeps the service from stopping no longer
+                // a download that no device fetches must not keep the service from stopping
                 factory.CreateChannel().Download(guid, "stock.csv", 512);
 
                 Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
