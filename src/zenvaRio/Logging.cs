@@ -210,7 +210,7 @@ namespace zenvaRio
             }
         }
 
-        private static string GetCallingClassName()
+        private static string GetCallingMethodName()
         {
             System.Diagnostics.StackTrace stackTrace = new System.Diagnostics.StackTrace(false);
             return stackTrace.GetFrame(2).GetMethod().Name;

@@ -93,7 +93,7 @@ namespace zenvaRio
 
         private bool DoConnect(string deviceId, string guid, string appName)
         {
-            string CLIENT_IP = GetClientAddress();
+            string clientIP = GetClientAddress();
             if (authorizedDevices.ContainsKey(guid))
             {
                 Logging.LogDebug(String.Format("Client {0} re-connected", deviceId));
@@ -102,7 +102,7 @@ namespace zenvaRio
             }
 
             Logging.LogDebug("New Client connected!");
-            Logging.LogDebug(String.Format(" Client {0}, GUID {1} IP {2} (App {3})!", deviceId, guid, CLIENT_IP, appName));
+            Logging.LogDebug(String.Format(" Client {0}, GUID {1} IP {2} (App {3})!", deviceId, guid, clientIP, appName));
 
             //
             // Check, if client is licensed!
@@ -136,7 +136,7 @@ namespace zenvaRio
                 {
                     authorizedDevices.Add(
                         guid,
-                        new AuthorizedDevice() { DeviceID = deviceId, DeviceIP = CLIENT_IP, AppName = appName }
+                        new AuthorizedDevice() { DeviceID = deviceId, DeviceIP = clientIP, AppName = appName }
                         );
                 }
                 Logging.LogDebug("Client OK");
@@ -144,7 +144,7 @@ namespace zenvaRio
             else
             {
                 // no license, no service!
-                Logging.LogWarn(String.Format("No license found - Client {0}, IP-Adress {1}, GUID  {2}!", deviceId, CLIENT_IP, guid));
+                Logging.LogWarn(String.Format("No license found - Client {0}, IP-Adress {1}, GUID  {2}!", deviceId, clientIP, guid));
                 RetVal = false;
             }
             return RetVal;
@@ -542,7 +542,7 @@ namespace zenvaRio
         {
             TcpListener tcpListener = null;
             RemoteFileInfo informations = new RemoteFileInfo();
-            string DataDir = null;
+            string ReceivedDir = null;
             try
             {
                 tcpListener = (result.AsyncState as object[])[0] as TcpListener;
@@ -556,25 +556,24 @@ namespace zenvaRio
                     // now let's go for receving the data itself, however this part is untyped ...
                     if (!Path.IsPathRooted(Settings.ReceivedPath))
                     {
-                        DataDir = Path.Combine(WorkingDirectory, Settings.ReceivedPath);
+                        ReceivedDir = Path.Combine(WorkingDirectory, Settings.ReceivedPath);
                     }
                     else
                     {
-                        DataDir = Settings.ReceivedPath;
+                        ReceivedDir = Settings.ReceivedPath;
                     }
-                    if (!Directory.Exists(DataDir))
+                    if (!Directory.Exists(ReceivedDir))
                     {
                         // let's create the directory
-                        Tools.CreateDirectory(new DirectoryInfo(DataDir));
+                        Tools.CreateDirectory(new DirectoryInfo(ReceivedDir));
                     }
 
-                    using (FileStream fileStream = new FileStream(Path.Combine(DataDir, informations.filename),
+                    using (FileStream fileStream = new FileStream(Path.Combine(ReceivedDir, informations.filename),
                                                                   FileMode.Create, FileAccess.Write))
                     {
                         byte[] block = new byte[informations.buffersize];
                         long totalReceived = 0;
                         int currentRead = 0;
-                        currentRead = 0;
                         do
                         {
                             currentRead = client.Client.Receive(block, SocketFlags.None);
@@ -604,12 +603,12 @@ namespace zenvaRio
                     Logging.LogDebug(String.Format("TCP Listener stopped!"));
                     ReleaseTransferPort(informations.port);
                 }
-                if (DataDir != null)
+                if (ReceivedDir != null)
                 {
                     // excel generation
                     if (Path.GetExtension(informations.filename).ToLower() == ".csv" && this.Settings.ExportFormat != Settings.FileExportFormat.csv)
                     {
-                        zenvaRio.Excel.ExcelExport.CreateExcelFile(this.Settings.ExportFormat, Path.Combine(DataDir, informations.filename), informations.deviceID, true);
+                        zenvaRio.Excel.ExcelExport.CreateExcelFile(this.Settings.ExportFormat, Path.Combine(ReceivedDir, informations.filename), informations.deviceID, true);
                     }
                 }
             }
@@ -653,7 +652,6 @@ namespace zenvaRio
                         byte[] block = new byte[fileInfo.buffersize];
                         long totalSend = 0;
                         int currentSend = 0;
-                        currentSend = 0;
                         do
                         {
                             currentSend = fileStream.Read(block, 0, block.Length);
@@ -788,35 +786,35 @@ namespace zenvaRio
 
             Logging.LogDebug("MergeDataFile: Client " + ((AuthorizedDevice)authorizedDevices[guid]).DeviceID);
 
-            string DataFilePath;
+            string ReceivedDirPath;
 
             if (!Path.IsPathRooted(Settings.ReceivedPath))
             {
-                DataFilePath = Path.Combine(WorkingDirectory, Settings.ReceivedPath);
+                ReceivedDirPath = Path.Combine(WorkingDirectory, Settings.ReceivedPath);
             }
             else
             {
-                DataFilePath = Settings.ReceivedPath;
+                ReceivedDirPath = Settings.ReceivedPath;
             }
             using (Impersonator Imp = new Impersonator(Settings.UserName, Settings.UserDomain, Settings.UserPassword))
             {
-                if (!Directory.Exists(DataFilePath))
+                if (!Directory.Exists(ReceivedDirPath))
                 {
                     Logging.LogError("MergeDataFile: Received-Dir path not found!");
                     throw new DirectoryNotFoundException("Received-Dir path not found!");
                 }
 
-                if (!IsInDirectory(Path.Combine(DataFilePath, dataFile), DataFilePath) || !IsInDirectory(Path.Combine(DataFilePath, dataFileAppend), DataFilePath))
+                if (!IsInDirectory(Path.Combine(ReceivedDirPath, dataFile), ReceivedDirPath) || !IsInDirectory(Path.Combine(ReceivedDirPath, dataFileAppend), ReceivedDirPath))
                     throw new UnauthorizedAccessException("Path not allowed!");
 
-                if (!File.Exists(Path.Combine(DataFilePath, dataFile)))
+                if (!File.Exists(Path.Combine(ReceivedDirPath, dataFile)))
                 {
                     Logging.LogError(String.Format("MergeDataFile: Datafile '{0}' not found!", dataFile));
                     throw new FileNotFoundException("Data-Dir path not found!");
                 }
 
                 Thread thread = new Thread(new ParameterizedThreadStart(MergeFiles));
-                thread.Start(new MergeFileInfo(Path.Combine(DataFilePath, dataFile), Path.Combine(DataFilePath, dataFileAppend), includesHeader, deleteFile));
+                thread.Start(new MergeFileInfo(Path.Combine(ReceivedDirPath, dataFile), Path.Combine(ReceivedDirPath, dataFileAppend), includesHeader, deleteFile));
                 Logging.LogDebug(String.Format("MergeDataFile: Started thread [{0}]", thread.ManagedThreadId));
             }
         }

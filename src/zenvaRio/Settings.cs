@@ -65,11 +65,11 @@ namespace zenvaRio
             set { userName = value; }
         }
 
-        string userPasword = "";
+        string userPassword = "";
         public string UserPassword
         {
-            get { return userPasword; }
-            set { userPasword = value; }
+            get { return userPassword; }
+            set { userPassword = value; }
         }
 
         string userDomain = "";
